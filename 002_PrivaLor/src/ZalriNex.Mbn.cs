@@ -41,6 +41,19 @@ namespace PrivaLor
             Console.WriteLine(message);
         }
 
+        /// <summary>Logs what describe returns, or the exception that reading the event's object raised.</summary>
+        private void LogEvent(Func<string> describe)
+        {
+            try
+            {
+                LogEvent(describe());
+            }
+            catch (Exception ex)
+            {
+                LogEvent(ParseExceptionCode(ex));
+            }
+        }
+
         /// <summary>currentCarrier becomes the home provider's name of the first MBN interface, or null.</summary>
         private void GetCurrentCarrier()
         {
@@ -62,26 +75,12 @@ namespace PrivaLor
 
         private void ProcessOnInterfaceArrival(IMbnInterface newInterface)
         {
-            try
-            {
-                LogEvent("OnInterfaceArrival: " + newInterface.InterfaceID + ", ready state " + newInterface.GetReadyState());
-            }
-            catch (Exception ex)
-            {
-                LogEvent(ParseExceptionCode(ex));
-            }
+            LogEvent(() => "OnInterfaceArrival: " + newInterface.InterfaceID + ", ready state " + newInterface.GetReadyState());
         }
 
         private void ProcessOnInterfaceRemoval(IMbnInterface oldInterface)
         {
-            try
-            {
-                LogEvent("OnInterfaceRemoval: " + oldInterface.InterfaceID);
-            }
-            catch (Exception ex)
-            {
-                LogEvent(ParseExceptionCode(ex));
-            }
+            LogEvent(() => "OnInterfaceRemoval: " + oldInterface.InterfaceID);
         }
 
         /// <summary>
@@ -122,62 +121,27 @@ namespace PrivaLor
 
         private void ProcessOnHomeProviderAvailable(IMbnInterface newInterface)
         {
-            try
-            {
-                LogEvent("OnHomeProviderAvailable: " + newInterface.InterfaceID + ", home provider " + newInterface.GetHomeProvider().providerName);
-            }
-            catch (Exception ex)
-            {
-                LogEvent(ParseExceptionCode(ex));
-            }
+            LogEvent(() => "OnHomeProviderAvailable: " + newInterface.InterfaceID + ", home provider " + newInterface.GetHomeProvider().providerName);
         }
 
         private void ProcessOnConnectComplete(IMbnConnection newConnection, uint requestID, int status)
         {
-            try
-            {
-                LogEvent("OnConnectComplete: " + newConnection.InterfaceID + ", request " + requestID + ", status 0x" + status.ToString("X8"));
-            }
-            catch (Exception ex)
-            {
-                LogEvent(ParseExceptionCode(ex));
-            }
+            LogEvent(() => "OnConnectComplete: " + newConnection.InterfaceID + ", request " + requestID + ", status 0x" + status.ToString("X8"));
         }
 
         private void ProcessOnDisconnectComplete(IMbnConnection newConnection, uint requestID, int status)
         {
-            try
-            {
-                LogEvent("OnDisconnectComplete: " + newConnection.InterfaceID + ", request " + requestID + ", status 0x" + status.ToString("X8"));
-            }
-            catch (Exception ex)
-            {
-                LogEvent(ParseExceptionCode(ex));
-            }
+            LogEvent(() => "OnDisconnectComplete: " + newConnection.InterfaceID + ", request " + requestID + ", status 0x" + status.ToString("X8"));
         }
 
         private void ProcessOnRegisterStateChange(IMbnRegistration newInterface)
         {
-            try
-            {
-                LogEvent("OnRegisterStateChange: " + (newInterface as IMbnInterface)?.InterfaceID + ", register state " + newInterface.GetRegisterState());
-            }
-            catch (Exception ex)
-            {
-                LogEvent(ParseExceptionCode(ex));
-            }
+            LogEvent(() => "OnRegisterStateChange: " + (newInterface as IMbnInterface)?.InterfaceID + ", register state " + newInterface.GetRegisterState());
         }
 
         private void ProcessOnRadioStateChange(IMbnRadio newInterface)
         {
-            try
-            {
-                LogEvent("OnRadioStateChange: " + (newInterface as IMbnInterface)?.InterfaceID + ", software radio state " + newInterface.SoftwareRadioState);
-            }
-            catch (Exception ex)
-            {
-                LogEvent(ParseExceptionCode(ex));
-            }
+            LogEvent(() => "OnRadioStateChange: " + (newInterface as IMbnInterface)?.InterfaceID + ", software radio state " + newInterface.SoftwareRadioState);
         }
     }
 }
