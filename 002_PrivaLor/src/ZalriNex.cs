@@ -249,14 +249,15 @@ namespace PrivaLor
                         {
                             // The view follows the OS bitness so a 32-bit process on 64-bit
                             // Windows writes the native key rather than the redirected one.
-                            RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                            RegistryKey parentKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Wlpasvc\OEM\eUICCs\DiscoveryServers\Default", true);
+                            using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                            using RegistryKey parentKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Wlpasvc\OEM\eUICCs\DiscoveryServers\Default", true);
 
                             // An existing key is removed only if it explicitly grants Everyone
                             // full control and is then recreated; otherwise CreateSubKey just
                             // opens the existing key and closes it.
-                            if (baseKey.OpenSubKey(lpadsViewPath, true) != null)
+                            if (baseKey.OpenSubKey(lpadsViewPath, true) is RegistryKey lpadsKey)
                             {
+                                lpadsKey.Close();
                                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] The registry key exists. Don't write it again.");
                                 Console.WriteLine("The registry key exists. Delete it if everyone full control and re-create");
                                 DeleteIfEveryoneFullControlExists(parentKey, "lpads.vzw.otgeuicc.com");
@@ -283,11 +284,12 @@ namespace PrivaLor
                 }
                 else if ((Int32.Parse(CurrentBuild)) >= 26200)
                 {
-                    RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                    RegistryKey parentKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Wlpasvc\OEM\eUICCs\DiscoveryServers\Default", true);
+                    using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                    using RegistryKey parentKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Wlpasvc\OEM\eUICCs\DiscoveryServers\Default", true);
 
-                    if (baseKey.OpenSubKey(lpadsViewPath, true) != null)
+                    if (baseKey.OpenSubKey(lpadsViewPath, true) is RegistryKey lpadsKey)
                     {
+                        lpadsKey.Close();
                         Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] The registry key exists. Don't write it again.");
                         Console.WriteLine("The registry key exists. Delete it if everyone full control and re-create");
                         DeleteIfEveryoneFullControlExists(parentKey, "lpads.vzw.otgeuicc.com");
@@ -577,12 +579,12 @@ namespace PrivaLor
 
                 uint value_curr = 0, value_comp = 0;
 
-                value_curr = uint.Parse(curr_segments[0]) * 1000000 +
+                value_curr = uint.Parse(curr_segments[0]) * 10000000 +
                                         uint.Parse(curr_segments[1]) * 10000 +
                                         uint.Parse(curr_segments[2]) * 100 +
                                         uint.Parse(curr_segments[3]);
 
-                value_comp = uint.Parse(comp_segments[0]) * 1000000u +
+                value_comp = uint.Parse(comp_segments[0]) * 10000000u +
                                         uint.Parse(comp_segments[1]) * 10000u +
                                         uint.Parse(comp_segments[2]) * 100u +
                                         uint.Parse(comp_segments[3]);
