@@ -154,9 +154,8 @@ namespace PrivaLor
                     // Entries are split on commas without trimming, so "A, B" keeps the leading
                     // space in " B"; the list is cleared first so repeated calls never accumulate
                     // IDs.
-                    string[] ary = csvSkuIds.Split(',');
                     regSkuId.Clear();
-                    regSkuId.AddRange(ary);
+                    regSkuId.AddRange(csvSkuIds.Split(','));
                 }
 
                 object updateState = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "EFS_Updated");
