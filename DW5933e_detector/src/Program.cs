@@ -10,7 +10,7 @@ namespace DW5933e_detector
 
         static int Main(string[] args)
         {
-            var enUS = new System.Globalization.CultureInfo("es-ES", false);
+            var esES = new System.Globalization.CultureInfo("es-ES", false);
             var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
             foreach (ManagementObject device in searcher.Get())
             {
@@ -43,7 +43,7 @@ namespace DW5933e_detector
                                     // These are case-insensitive substring tests. A description
                                     // containing "wi" anywhere, for example "Wireless", is
                                     // excluded.
-                                    if (enUS.CompareInfo.IndexOf(Description, "wi", System.Globalization.CompareOptions.IgnoreCase) == -1 && enUS.CompareInfo.IndexOf(Description, "ether", System.Globalization.CompareOptions.IgnoreCase) == -1)
+                                    if (esES.CompareInfo.IndexOf(Description, "wi", System.Globalization.CompareOptions.IgnoreCase) == -1 && esES.CompareInfo.IndexOf(Description, "ether", System.Globalization.CompareOptions.IgnoreCase) == -1)
                                     {
                                         Console.WriteLine("DeviceID: {0}", queryObj["DeviceID"]);
                                         Console.WriteLine("Description: {0}", queryObj["Description"]);

@@ -25,8 +25,8 @@ namespace PrivaLor
                 // Each value falls back to a default when absent; a value of the wrong registry
                 // type makes its cast throw, the catch below then skips every later read, and
                 // those fields keep whatever they held before this call.
-                object ver = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "AutoSimMatched");
-                if (ver == null)
+                object autoSim = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "AutoSimMatched");
+                if (autoSim == null)
                 {
                     autoSimMatched = true;
                 }
@@ -34,7 +34,7 @@ namespace PrivaLor
                 {
                     // A DWORD of 1 enables the setting and any other number disables it, while a
                     // missing value enables it.
-                    autoSimMatched = ((int)ver == 1) ? true : false;
+                    autoSimMatched = ((int)autoSim == 1) ? true : false;
                 }
 
                 object fw = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "FWUpdate");
@@ -77,14 +77,14 @@ namespace PrivaLor
 
                 // The value name is the current carrier; with no carrier it falls back to the
                 // empty name, which is the key's default value.
-                object imgJaldetoPRI = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, currentCarrier ?? "");
-                if (imgJaldetoPRI == null)
+                object carrierPreferredVer = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, currentCarrier ?? "");
+                if (carrierPreferredVer == null)
                 {
                     preferredVer = string.Empty;
                 }
                 else
                 {
-                    preferredVer = (string)imgJaldetoPRI;
+                    preferredVer = (string)carrierPreferredVer;
                 }
 
                 object downGrade = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "DownGrade");
@@ -600,21 +600,21 @@ namespace PrivaLor
                     if ((curr_segments.Count() == 4) && (comp_segments.Count() == 4))
                         return 0;
 
-                    uint value_curr_bek = 0, value_comp_bek = 0;
+                    uint value_curr_tail = 0, value_comp_tail = 0;
 
                     // The tail segments 4 to 6 are weighted 1000000, 1000 and 1; for example
                     // "123.456.789" gives 123000000 + 456000 + 789 = 123456789.
-                    value_curr_bek = uint.Parse(curr_segments[4]) * 1000000 +
+                    value_curr_tail = uint.Parse(curr_segments[4]) * 1000000 +
                                             uint.Parse(curr_segments[5]) * 1000 +
                                             uint.Parse(curr_segments[6]);
 
-                    value_comp_bek = uint.Parse(comp_segments[4]) * 1000000u +
+                    value_comp_tail = uint.Parse(comp_segments[4]) * 1000000u +
                                             uint.Parse(comp_segments[5]) * 1000u +
                                             uint.Parse(comp_segments[6]);
 
-                    if (value_curr_bek > value_comp_bek)
+                    if (value_curr_tail > value_comp_tail)
                         return 1;
-                    if (value_curr_bek == value_comp_bek)
+                    if (value_curr_tail == value_comp_tail)
                         return 0;
 
                     return -1;
