@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Management;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using PrivaLor.Utility;
 using System.Diagnostics;
 using Microsoft.Win32;
 using System.Linq;
-using System.Threading;
 
 namespace PrivaLor
 {
